@@ -2,6 +2,7 @@
  * J1 (load and settings), J2 (runs and scenes) and J20 (errors contained).
  */
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using HarmonyLib;
 using PeakOfDrinking;
@@ -26,6 +27,9 @@ public class LoadTests
         Assert.Contains("JacksPerFinish = 7", Config);
         Assert.Contains("ScreamLevel = 0.55", Config);
         Assert.Equal(11, Harmony.GetAllPatchedMethods().Count());
+        typeof(PeakOfDrinking.Patches).GetMethod("Try", BindingFlags.NonPublic | BindingFlags.Static)!
+            .Invoke(null, new object?[] { new Harmony("missing"), typeof(Campfire), "Light", null, "CampfireLitPostfix" });
+        Assert.Contains("[Warning: PeakOfDrinking] Campfire.Light not found - that rule will not be counted", Log);
 
         Character you = Scout("You", local: true);
         Thing<Campfire>().Light_Rpc(true);
