@@ -20,13 +20,6 @@ public class EventTests
         return item;
     }
 
-    private static AnimatedMouth Mouth(Character c)
-    {
-        AnimatedMouth mouth = c.gameObject.AddComponent<AnimatedMouth>();
-        mouth.character = c;
-        return mouth;
-    }
-
     /// <summary>
     /// The game hands the mouth its microphone data every frame.
     /// </summary>
@@ -237,9 +230,7 @@ public class EventTests
     {
         Fresh();
         Character you = Scout("You", local: true);
-        Character master = Scout("Scoutmaster");
-        master.isScoutmaster = true;
-        master.gameObject.AddComponent<CharacterGrabbing>().RPCA_GrabAttach(you.photonView!);
+        Scoutmaster().RPCA_GrabAttach(you.photonView!);
         Assert.Equal((1, 0), (Finishes(you), Drinks(you)));
         Assert.Equal("You: FINISH  caught by the Scoutmaster", LastFeed);
         Assert.Equal("FINISH YOUR DRINK\ncaught by the Scoutmaster", Tracker.ToastText);
@@ -250,9 +241,7 @@ public class EventTests
     {
         Fresh();
         Character you = Scout("You", local: true), bob = Scout("Bob");
-        Character master = Scout("Scoutmaster");
-        master.isScoutmaster = true;
-        CharacterGrabbing hands = master.gameObject.AddComponent<CharacterGrabbing>();
+        CharacterGrabbing hands = Scoutmaster();
         hands.RPCA_GrabAttach(you.photonView!);
         Host.Frame(19f);
         hands.RPCA_GrabAttach(you.photonView!);

@@ -18,13 +18,6 @@ public class HudTests
     /// </summary>
     private static Rect Board => Host.Drawn.First(d => d.Text == null).Rect;
 
-    private static void Grab(Character victim)
-    {
-        Character master = Scout("Scoutmaster", x: 50f);
-        master.isScoutmaster = true;
-        master.gameObject.AddComponent<CharacterGrabbing>().RPCA_GrabAttach(victim.photonView!);
-    }
-
     [Fact]
     public void F8_adds_a_drink_F9_removes_one_down_to_zero_and_F10_clears_the_board()
     {
@@ -105,7 +98,7 @@ public class HudTests
         Thing<Campfire>().Light_Rpc(true);
         bob.refs.afflictions!.AddStatus(CharacterAfflictions.STATUSTYPE.Injury, 0.2f);
         Host.Frame();
-        Grab(you);
+        Scoutmaster().RPCA_GrabAttach(you.photonView!);
         Host.Frame();
 
         Assert.Equal(new[] { "You", "Bob", "Carl" }, Texts.Where(t => t is "You" or "Bob" or "Carl"));
@@ -128,9 +121,7 @@ public class HudTests
         Fresh();
         Plugin.ScreamMeter.Value = true;
         Character you = Scout("You", local: true);
-        AnimatedMouth mouth = you.gameObject.AddComponent<AnimatedMouth>();
-        mouth.character = you;
-        mouth.ProcessMicData(new[] { 0.5f });
+        Mouth(you).ProcessMicData(new[] { 0.5f });
         Host.Frame();
         Assert.Contains(Host.Drawn, d => d.Text == null && d.Rect.width == 276f * 0.5f);
         try
@@ -157,7 +148,7 @@ public class HudTests
         you.data.passedOut = true;
         Host.Frame();
         Assert.Contains("2 JUMPING JACKS", Texts);
-        Grab(you);
+        Scoutmaster().RPCA_GrabAttach(you.photonView!);
         Host.Frame();
         Assert.Contains("7 JUMPING JACKS", Texts);
         Plugin.Exercise.Value = ExerciseKind.StepJacks;

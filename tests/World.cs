@@ -93,6 +93,20 @@ internal static class World
         return thing.AddComponent<T>();
     }
 
+    internal static CharacterGrabbing Scoutmaster()
+    {
+        Character master = Scout("Scoutmaster", x: 50f);
+        master.isScoutmaster = true;
+        return master.gameObject.AddComponent<CharacterGrabbing>();
+    }
+
+    internal static AnimatedMouth Mouth(Character c)
+    {
+        AnimatedMouth mouth = c.gameObject.AddComponent<AnimatedMouth>();
+        mouth.character = c;
+        return mouth;
+    }
+
     internal static int Drinks(Character c) => Row(c)?.Drinks ?? 0;
     internal static int Finishes(Character c) => Row(c)?.Finishes ?? 0;
     private static Score? Row(Character c) => Tracker.Scores.SingleOrDefault(s => s.Name == c.characterName);
