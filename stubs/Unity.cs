@@ -318,21 +318,28 @@ namespace UnityEngine
         /// </summary>
         internal static void Send(Component component, string message)
         {
-            for (Type? type = component.GetType(); type != null; type = type.BaseType)
+            (Type, string) key = (component.GetType(), message);
+            if (!Messages.TryGetValue(key, out MethodInfo? method))
             {
-                MethodInfo? method = type.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, Type.EmptyTypes);
-                if (method == null) continue;
-                try
-                {
-                    method.Invoke(component, null);
-                }
-                catch (TargetInvocationException e)
-                {
-                    Console.WriteLine("[Unity] " + e.InnerException);
-                }
-                return;
+                for (Type? type = key.Item1; type != null && method == null; type = type.BaseType)
+                    method = type.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, Type.EmptyTypes);
+                Messages[key] = method;
+            }
+            if (method == null) return;
+            try
+            {
+                method.Invoke(component, null);
+            }
+            catch (TargetInvocationException e)
+            {
+                Console.WriteLine("[Unity] " + e.InnerException);
             }
         }
+
+        /// <summary>
+        /// Each class's message methods, looked up once rather than on every frame.
+        /// </summary>
+        private static readonly Dictionary<(Type, string), MethodInfo?> Messages = new();
     }
 }
 
