@@ -210,6 +210,7 @@ internal static class Hud
         }
         if (!Tracker.InRun && Tracker.Scores.Count == 0)
         {
+            boardRect = default;
             return;
         }
 

@@ -18,6 +18,19 @@ public class HudTests
     /// </summary>
     private static Rect Board => Host.Drawn.First(d => d.Text == null).Rect;
 
+    /// <summary>
+    /// Presses the left button where the mouse is, moves it to (x, y) and lets go, a frame each.
+    /// </summary>
+    private static void Drag(float x, float y)
+    {
+        Host.PressMouse();
+        Host.Frame();
+        Host.MoveMouse(x, y);
+        Host.Frame();
+        Host.ReleaseMouse();
+        Host.Frame();
+    }
+
     [Fact]
     public void F8_adds_a_drink_F9_removes_one_down_to_zero_and_F10_clears_the_board()
     {
@@ -66,23 +79,22 @@ public class HudTests
 
         // Input System coordinates count from the bottom of the 1080 pixel screen.
         Host.MoveMouse(Board.x + 10f, 1080f - Board.y - 10f);
-        Host.PressMouse();
-        Host.Frame();
-        Host.MoveMouse(110f, 1080f - 210f);
-        Host.Frame();
-        Host.ReleaseMouse();
-        Host.Frame();
+        Drag(110f, 1080f - 210f);
         Assert.Equal((100f, 200f), (Board.x, Board.y));
         Assert.Contains("PositionX = 100\n", Config);
         Assert.Contains("PositionY = 200\n", Config);
 
-        Host.PressMouse();
-        Host.Frame();
-        Host.MoveMouse(5000f, -500f);
-        Host.Frame();
-        Host.ReleaseMouse();
-        Host.Frame();
+        Drag(5000f, -500f);
         Assert.Equal((1620f, 1080f), (Board.x, Board.y + Board.height));
+        Assert.Contains("PositionX = 1620\n", Config);
+
+        // Once the local scout is gone and the board cleared, nothing is drawn, so a press where
+        // the board stood drags nothing and saves no new place.
+        Character.localCharacter = null;
+        Tap(Key.F10);
+        Host.MoveMouse(1630f, 10f);
+        Drag(110f, 1080f - 210f);
+        Assert.Empty(Host.Drawn);
         Assert.Contains("PositionX = 1620\n", Config);
 
         Tap(Key.F6);
