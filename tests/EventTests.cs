@@ -25,11 +25,7 @@ public class EventTests
     /// </summary>
     private static void Speak(AnimatedMouth mouth, float seconds, params float[] buffer)
     {
-        for (int i = 0; i < Mathf.RoundToInt(seconds * 10f); i++)
-        {
-            mouth.ProcessMicData(buffer);
-            Host.Frame(0.1f);
-        }
+        Wait(seconds, () => mouth.ProcessMicData(buffer));
     }
 
     [Fact]

@@ -22,12 +22,11 @@ public class PollTests
     /// </summary>
     private static void Move(Character c, int frames, float dy)
     {
-        for (int i = 0; i < frames; i++)
+        Wait(frames / 10f, () =>
         {
             Vector3 p = c.transform.position;
             c.transform.position = new Vector3(p.x, p.y + dy, p.z);
-            Host.Frame(0.1f);
-        }
+        });
     }
 
     [Fact]

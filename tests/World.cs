@@ -114,11 +114,16 @@ internal static class World
     internal static string LastFeed => Tracker.Feed.Last().Text;
 
     /// <summary>
-    /// Frames of a tenth of a second each, for the given time.
+    /// Frames of a tenth of a second each, for the given time, doing what the game does in each
+    /// frame, if anything, before it.
     /// </summary>
-    internal static void Wait(float seconds)
+    internal static void Wait(float seconds, Action? each = null)
     {
-        for (int i = 0; i < Mathf.RoundToInt(seconds * 10f); i++) Host.Frame(0.1f);
+        for (int i = 0; i < Mathf.RoundToInt(seconds * 10f); i++)
+        {
+            each?.Invoke();
+            Host.Frame(0.1f);
+        }
     }
 
     internal static void Tap(Key key)
