@@ -426,7 +426,7 @@ internal static class Hud
 
         // The shared style's size is put back so the pop does not accumulate.
         int size = toast.fontSize;
-        toast.fontSize = Mathf.RoundToInt(54f * pop);
+        toast.fontSize = Mathf.RoundToInt(size * pop);
         Label(new Rect(0f, top, w, 80f), main, toast, c, fade);
         toast.fontSize = size;
 
